@@ -1,0 +1,8 @@
+using DevExpress.XtraReports.UI;
+
+namespace CydeRex.Reports
+{
+  public class ReceivingReport : XtraReport
+  {
+  }
+}
