@@ -11,7 +11,7 @@ using Xunit;
 namespace CydeRex
 {
   // Runs the program under Mono on the database made from schema.sql.
-  public class ReportProcTests
+  public class ReportProcTests : IDisposable
   {
     private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
@@ -22,6 +22,8 @@ namespace CydeRex
       foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
         File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
     }
+
+    public void Dispose() => Directory.Delete(dir, true);
 
     private static int Sql(string sql, object param = null)
     {
