@@ -48,6 +48,7 @@ namespace CydeRex
     {
       Queue("front", 2, "7");
       Queue("back", 1, "8");
+      Queue("back", 1, "x");
       Queue("missing/printer", 2, "7");
       var program = Start("100");
       var log = program.StandardOutput.ReadToEnd();

@@ -24,7 +24,6 @@ namespace CydeRex
     public static readonly CydeRexSettings Store = new CydeRexSettings(), Shared = Store;
   }
 
-  // The appSettings of the program's App.config.
   public class CydeRexSettings
   {
     public int ReportProc_PollingInterval => Get("ReportProc_PollingInterval");

@@ -124,7 +124,7 @@ namespace CydeRex
               switch (q.report_type)
               {
                 case "ReceivingReport":
-                  var receiveId = int.Parse(q.args);
+                  int.TryParse(q.args, out var receiveId);
                   var rr = db.ReceiveHeader.GetReceivingReportDataset(receiveId, Settings.Shared.StoreNumber);
                   if (rr.Tables[0].Rows.Count == 0)
                   {
