@@ -56,7 +56,7 @@ namespace CydeRex
         s.Bind(BindEP);
 
         IPEndPoint RemoteEP = new IPEndPoint(IPAddress.Any, Settings.Store.ReportProc_Port);
-        EndPoint tempRemoteEP = (EndPoint)RemoteEP;
+        EndPoint tempRemoteEP = RemoteEP;
 
         try
         {
@@ -104,10 +104,10 @@ namespace CydeRex
     private static void HandlePrintJobs()
     {
       const int numberofretries = 5;
-      int decrement = numberofretries;
+      int triesLeft = numberofretries;
       int retry = 0;
 
-      while (decrement > 0)
+      while (triesLeft > 0)
       {
         try
         {
@@ -166,13 +166,13 @@ namespace CydeRex
         catch (Exception e)
         {
           Log.Error(e.Message);
-          decrement--;
+          triesLeft--;
           retry++;
-          if (decrement == 0)
+          if (triesLeft == 0)
             throw;
 
           Log.Debug("retry in 10 seconds...");
-          System.Threading.Thread.Sleep(10000);
+          Thread.Sleep(10000);
         }
       }
     }
